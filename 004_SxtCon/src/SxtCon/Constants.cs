@@ -1,0 +1,7 @@
+namespace SxtCon {
+	
+	internal static class Constants {
+	    public const string EfcVer = "SXT002";
+	}
+
+}
