@@ -1,8 +1,7 @@
 using Cashregister.Smartcard;
-using FinanzOnline.RKDB;
+using static FinanzOnline.RKDB;
 using PCSC;
 using PCSC.Iso7816;
-using PCSC.Monitoring;
 using RegisterIntegration.Extensions;
 using System;
 using System.Drawing;
@@ -13,12 +12,12 @@ using Util;
 
 namespace PRIVALIN
 {
-    public class SysTrayApp : Form
+    public class PrivalinBas : Form
     {
         private NotifyIcon trayIcon;
         private ContextMenu trayMenu;
 
-        public SysTrayApp()
+        public PrivalinBas()
         {
 
             {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
-using PCSC.Monitoring;
 using Cashregister.Smartcard;
 using PCSC.Iso7816;
 using Org.BouncyCastle.Asn1;

@@ -454,6 +454,21 @@ namespace PRIVALIN
     }
 
     [Serializable]
+    public class ShowUserInterfaceMessage : PosMessage
+    {
+        [DataMember(Name = "shortcutOrEan")]
+        public String ShortcutOrEan { get; set; }
+        [DataMember(Name = "retailerTransactionId")]
+        public String RetailerTransactionId { get; set; }
+        [DataMember(Name = "operatorId")]
+        public String OperatorId { get; set; }
+        [DataMember(Name = "basketId")]
+        public String BasketId { get; set; }
+
+        public ShowUserInterfaceMessage() : base(PosMessageType.SHOW_UI) { }
+    }
+
+    [Serializable]
     public class GetVoucherMessage : PosMessage
     {
         [DataMember(Name = "voucherUrl")]

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using static PRIVALIN.Util.Fnc;
+using static Util.Fnc;
 
 namespace PRIVALIN
 {

@@ -33,7 +33,7 @@ namespace RegisterIntegration.Extensions
         /// Each char code is written in hex without padding, so codes below 0x10 yield one digit:
         /// "A\n" gives "41a".
         /// </summary>
-        public static string StrHex(string ba)
+        public static string StrHex(this string ba)
         {
             StringBuilder hex = new StringBuilder();
             foreach (char b in ba)
