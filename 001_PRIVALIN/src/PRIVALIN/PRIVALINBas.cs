@@ -34,6 +34,14 @@ namespace PRIVALIN
 
             trayIcon.ContextMenu = trayMenu;
             trayIcon.Visible = true;
+
+            // Server starten; die Oberfläche entsteht hier im UI-Thread, ihr Handle sofort, damit ShowUi per Invoke läuft
+            TpUi Ui = new TpUi();
+            IntPtr UiHdl = Ui.Handle;
+            // TpUi bricht jedes Schließen ab (nur verbergen); beim Programmende darf es schließen, sonst endet Application.Exit nicht
+            Ui.FormClosing += delegate (object o, FormClosingEventArgs e) { if (e.CloseReason == CloseReason.ApplicationExitCall) e.Cancel = false; };
+            Server Srv = new Server(Ui);
+            Application.ApplicationExit += delegate { Srv.Destroy(); };
         }
 
         protected override void OnLoad(EventArgs e)
@@ -499,6 +507,38 @@ namespace PRIVALIN
             return (Fnc.ArDatPkt(Fld));
         }
 
+        // Beleg signieren (RKSV): Signaturdaten bilden, mit der Karte signieren, Antwort füllen
+        public void Sig(Signer Sgn)
+        {
+            var Sha = new System.Security.Cryptography.SHA256Managed();
+            ReMw();
+            string Uz = Fnc.StringToB64(Gsfa == GfStorn ? "STO" : "TRA");
+            if (Gsfa != GfStorn && Gsfa != GfTrain)
+            {
+                var Aes = Org.BouncyCastle.Security.CipherUtilities.GetCipher("AES/CTR/NoPadding");
+                Aes.Init(true, new Org.BouncyCastle.Crypto.Parameters.ParametersWithIV(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(Convert.FromBase64String(UzKy)),
+                    Sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(CashBoxID + LfBn)).Take(16).ToArray()));
+                Uz = Convert.ToBase64String(Aes.DoFinal(Fnc.EncodeUmsatz(LfUz)));
+            }
+            // Verkettungswert: über die JWS-Form der vorigen Signatur, beim ersten Beleg über die Kassen-ID
+            string[] Vk = new string[] { CashBoxID };
+            if (!string.IsNullOrEmpty(HwVk))
+                Fnc.ArPktDat(ref Vk, DepFmt(Fnc.ArDatPkt(new string[] { HwVk })));
+            string Dta = string.Join("_", new string[] { "_R1-" + ZfZa, CashBoxID, LfBn, ReceiptMoment.ToString("yyyy-MM-ddTHH:mm:ss") }
+                .Concat(new decimal[] { Mw1Wt, Mw2Wt, Mw3Wt, Mw4Wt, Mw5Wt }.Select(x => x.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')))
+                .Concat(new string[] { Uz, ZfSn, Convert.ToBase64String(Sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Vk[0])).Take(8).ToArray()) }));
+            Sgn.ZfSn = ZfSn;
+            Sgn.ZfPn = ZfPn;
+            Sgn.Sig(Dta);
+            if (Sgn.Err != "")
+                throw new Exception(Sgn.Err);
+            ChargeItems = Dat;
+            PayItems = Pay;
+            SigItems = new BelRec[] { new BelRec() };
+            SigItems[0].Description = Dta + "_" + Sgn.SgWt;
+            HwVk = SigItems[0].Description;
+        }
+
         // Belegdaten schreiben
         public string WriteDat()
         {
@@ -554,6 +594,7 @@ namespace PRIVALIN
 
         public BelRec()
         {
+            PoductNumber = "";
         }
     }
 }

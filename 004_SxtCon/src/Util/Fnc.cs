@@ -263,7 +263,7 @@ namespace Util {
 			return BitConverter.ToInt64(umsatzBytes, 0);
 		}
 
-		static private byte[] EncodeUmsatz(long umsatz)
+		public static byte[] EncodeUmsatz(long umsatz)
 		{
 			// konvertiert ein long in ein byte-array umgekehrter Reihenfolge und füllt die array länge
 			// auf ein Vielfaches von 16 auf
