@@ -227,10 +227,11 @@ public class PrivalinTest : IDisposable
         Assert.Equal(1234, new Org.BouncyCastle.Math.BigInteger(1, Aes.DoFinal(Convert.FromBase64String(T[10]))).LongValue);
         Assert.Equal(Convert.ToBase64String(Sha("KASSE-01").Take(8).ToArray()), T[12]);
 
-        // Folgebeleg (Storno) verkettet auf die JWS-Form des vorigen
+        // Folgebeleg (Storno) verkettet auf die JWS-Form des vorigen; Trainingsbeleg trägt TRA
         string Jws = "eyJhbGciOiJFUzI1NiJ9." + B64Url(Sig.Substring(0, Sig.LastIndexOf('_'))) + "." + T[13].TrimEnd('=').Replace('+', '-').Replace('/', '_');
         T = Pkt(Bel("1", "7", "123456", Sig))[12].Split('_');
         Assert.Equal("U1RP", T[10]);
+        Assert.Equal("VFJB", Pkt(Bel("1", "8", "123456", ""))[12].Split('_')[10]);
         Assert.Equal(Convert.ToBase64String(Sha(Jws).Take(8).ToArray()), T[12]);
     }
 
