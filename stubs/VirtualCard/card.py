@@ -4,7 +4,8 @@
 # sends, as an A-Trust ACOS card (Cashregister.Smartcard) or as a GlobalTrust card with OS 50 or
 # OS 53 (ReaderRec). At start it makes an EC P-256 key and a self-signed certificate over it;
 # it signs the SHA-256 hash it is sent with ECDSA and answers raw r||s (RKSV's ES256).
-# Usage: card.py acos|os50|os53 SERIAL_HEX PIN [PORT [HOST]]   (PORT 35963, HOST 127.0.0.1)
+# Usage: card.py acos|os50|os53|gt SERIAL_HEX PIN [PORT [HOST]]   (PORT 35963, HOST 127.0.0.1)
+# (gt: a GlobalTrust card that answers the OS version query with a status word alone)
 # Once it is in the reader it prints one line: kind, port, the serial as PRIVALIN shows it and
 # the certificate (base64 DER).
 import base64

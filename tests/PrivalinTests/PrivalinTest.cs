@@ -167,6 +167,24 @@ public class PrivalinTest : IDisposable
     }
 
     [Fact]
+    public void Karte_ohne_OS_Version_in_der_Liste()
+    {
+        // vierte Karte im freien Reader, die die Abfrage der OS-Version nur mit einem Statuswort beantwortet
+        Process Karte = Run("/usr/bin/python3", "\"" + Stubs + "VirtualCard/card.py\" gt 0e0f10 123456 35966");
+        try
+        {
+            Assert.True(Karte.StandardOutput.ReadLineAsync().Wait(30000));
+            Start();
+            Assert.Contains("GlobalTrust OS53".PadRight(20) + " | 0e0f10", Pkt(Cmd("04")));
+        }
+        finally
+        {
+            Karte.Kill();
+            Karte.WaitForExit();
+        }
+    }
+
+    [Fact]
     public void FinanzOnline_RKDB()
     {
         Fo = Run("/usr/bin/python3", "\"" + Stubs + "FinanzOnline/fonws.py\"");

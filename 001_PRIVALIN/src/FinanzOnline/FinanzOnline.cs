@@ -91,7 +91,16 @@ namespace FinanzOnline
 
         ~Session()
         {
-            remote.Close();
+            // A faulted channel cannot be closed, only aborted; an exception here would end the
+            // process.
+            try
+            {
+                remote.Close();
+            }
+            catch
+            {
+                remote.Abort();
+            }
         }
 
     }
@@ -129,7 +138,7 @@ namespace FinanzOnline
                 request.rkdb = new PRIVALIN.FORKS.rkdb();
                 {
                     request.rkdb.paket_nr = "1";
-                    request.rkdb.ts_erstellung = new DateTime();
+                    request.rkdb.ts_erstellung = DateTime.Now;
                     request.rkdb.Items = new object[] { action };
                 }
                 // The test flag alone decides the transmission type: T for test, P for production.
@@ -380,7 +389,15 @@ namespace FinanzOnline
 
         ~RKDB()
         {
-            remote.Close();
+            // As in Session: a faulted channel is aborted.
+            try
+            {
+                remote.Close();
+            }
+            catch
+            {
+                remote.Abort();
+            }
         }
 
         //Allowed Reasons

@@ -44,7 +44,9 @@ namespace PRIVALIN
             try
             {
                 callingWS.session.Login();
+                callingWS.rkdb.Login();
                 callingWS.rkdb.CertificateRegistration(RKDB.Device.Find(SeAr),RKDB.CA.Find(ZfVa),ZfSn);
+                callingWS.rkdb.Logout();
                 callingWS.session.Logout();
             }
             catch (FinanzOnlineException e)

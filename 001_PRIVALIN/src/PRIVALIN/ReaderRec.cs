@@ -118,9 +118,10 @@ namespace PRIVALIN
                 {
                     byte[] r;
                     r = TransmitApdu(APDU_GETDATA_CARDOSVERSION, null);
-                    if ((r[0]==0xC9) && (r[1]==0x03))
+                    // A card that answers with a status word alone keeps CardOs 0.
+                    if ((r.Length >= 2) && (r[0]==0xC9) && (r[1]==0x03))
                         CardOs = 53;
-                    else if ((r[0] == 0xC9) && (r[1] == 0x01))
+                    else if ((r.Length >= 2) && (r[0] == 0xC9) && (r[1] == 0x01))
                         CardOs = 50;
 
                     // Any CardOs other than 50, including 0 for an unknown response, is labelled

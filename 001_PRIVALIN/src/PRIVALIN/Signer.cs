@@ -49,10 +49,13 @@ namespace PRIVALIN
                     }
                     catch (Exception e)
                     {
-                        if (e.Message.StartsWith("Wrong card"))
+                        if (e.Message.StartsWith("Wrong card") |
+                            e.Message.StartsWith("The smart card has been removed") |
+                            e.Message.StartsWith("The specified reader is not currently available for use."))
                         {
-                            // A card that reports "Wrong card" stays in the list with an empty
-                            // ZfSn, so a non-empty search never matches it.
+                            // A card that reports "Wrong card", or a reader that fails, stays in the
+                            // list with an empty ZfSn, so a non-empty search never matches it and the
+                            // other readers are still enumerated.
                             ReaderLst[n].ZfSn = "";
                             ReaderLst[n].ZfVa = "";
                         }

@@ -82,9 +82,9 @@ namespace PRIVALIN
 
                 }
 
-                // Only codes 32..255 are collected. The characters still pass on to the page,
-                // because the method returns false.
-                if (m.WParam.ToInt32() >= 32 && m.WParam.ToInt32() <= 255)
+                // Only codes 32..255 of a scan are collected. The characters still pass on to the
+                // page, because the method returns false.
+                if (ActivateScan == 2 && m.WParam.ToInt32() >= 32 && m.WParam.ToInt32() <= 255)
                 {
                     ScanDat = ScanDat + Convert.ToChar(m.WParam.ToInt32()).ToString();
                     return false;
@@ -98,7 +98,8 @@ namespace PRIVALIN
 
         /// <summary>
         /// Waits until 1.5 s have passed since ScanStart, or less if Enter came first. It then
-        /// re-arms, logs the scan and posts it to the page as one DeviceDataEvent.
+        /// re-arms unless scanning was stopped meanwhile, logs the scan and posts it to the page
+        /// as one DeviceDataEvent.
         /// </summary>
         public void Sci()
         {
@@ -115,7 +116,8 @@ namespace PRIVALIN
                 Application.DoEvents();
             }
 
-            ActivateScan = 1;
+            if (ActivateScan == 2)
+                ActivateScan = 1;
 
             Util.Fnc.StrFile(ScanDat, Util.Fnc.AppPath() + @"EvScan.log");
             // Forward Event 
@@ -287,9 +289,9 @@ namespace PRIVALIN
         
         public delegate void DlgShowUi();
         /// <summary>
-        /// Rebuilds the browser when the URL changes, so a fresh "ready" is awaited. Ready and
-        /// showGui share one 16 s budget counted from Startz. Example: ready after 10 s leaves 6 s
-        /// for showGui.
+        /// Rebuilds the browser when the URL changes. Every call loads the page again, so a fresh
+        /// "ready" is awaited. Ready and showGui share one 16 s budget counted from Startz.
+        /// Example: ready after 10 s leaves 6 s for showGui.
         /// </summary>
         public void ShowUi()
         {
@@ -301,15 +303,13 @@ namespace PRIVALIN
 
             if (AktUrl != Bel.TpUrl)
             {
-                // WebserviceReady is reset only on a rebuild. With an unchanged URL, an earlier
-                // ready still counts.
                 touchpointBrowser.Dispose();
                 InitializeComponent();
                 touchpointBrowser.ObjectForScripting = this;
-                WebserviceReady = false;
                 AktUrl = Bel.TpUrl;
             }
 
+            WebserviceReady = false;
             touchpointBrowser.Navigate(Bel.TpUrl);
 
             PosMessage posmsg;
