@@ -70,4 +70,14 @@ public class PrintTest
         Assert.StartsWith("Open LinerlessPrinter-1\nClaimDevice 1000\n", Run("LinerlessPrinter-1"));
         Assert.Equal("", Run(""));
     }
+
+    // Util.Fnc des Druckprogramms: Pakete mit Nicht-ASCII-Text, binäres Base64
+    [Fact]
+    public void FncPaketeUndBase64()
+    {
+        string[] Dat = new string[0];
+        Util.Fnc.ArPktDat(ref Dat, Util.Fnc.ArDatPkt(new[] { "領収書 Grüße", "x" }));
+        Assert.Equal(new[] { "領収書 Grüße", "x" }, Dat);
+        Assert.Equal("\u00ff\u0080A", Util.Fnc.Base64ToBin(Convert.ToBase64String(new byte[] { 0xff, 0x80, 0x41 })));
+    }
 }

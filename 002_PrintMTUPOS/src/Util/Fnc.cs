@@ -30,9 +30,7 @@ namespace Util
 
         public static string StrI(int Num)
         {
-            String FmtStr = "";
-            // Trimming leading zeros makes 0 come out as an empty string, not "0".
-            return Num.ToString(FmtStr.PadLeft(15, '0')).TrimStart('0');
+            return Num.ToString();
         }
 
         /// <summary>
@@ -98,8 +96,7 @@ namespace Util
 
         public static string DatStr(string Txt)
         {
-            // The length prefix counts UTF-8 bytes, but StrDat reads it back as a count of chars,
-            // so the two agree only for ASCII text.
+            // The length prefix counts UTF-8 bytes; StrDat reads it back as such.
             int Len = System.Text.Encoding.UTF8.GetByteCount(Txt);
             if (Len > 99999)
             {
@@ -124,14 +121,14 @@ namespace Util
                 {
                     // The eight digits after "!" hold the length; the text starts at offset 9.
                     int Len = ValI(Pkt.Substring(1, 8));
-                    Txt = Pkt.Substring(9, Len);
-                    Pkt = Pkt.Substring(9+Len);
+                    Txt = Utf8Sub(Pkt, 9, Len);
+                    Pkt = Pkt.Substring(9 + Txt.Length);
                 }
                 else
                 {
                     int Len = ValI(Pkt.Substring(0, 5));
-                    Txt = Pkt.Substring(5, Len);
-                    Pkt = Pkt.Substring(5 + Len);
+                    Txt = Utf8Sub(Pkt, 5, Len);
+                    Pkt = Pkt.Substring(5 + Txt.Length);
                 }
 
             }
@@ -140,6 +137,13 @@ namespace Util
                 Pkt = "";
             }
             return Txt;
+        }
+
+        // The text of Len UTF-8 bytes that starts at Pos; it takes at most Len chars.
+        static string Utf8Sub(string Pkt, int Pos, int Len)
+        {
+            byte[] Byt = Encoding.UTF8.GetBytes(Pkt.Substring(Pos, Math.Min(Len, Pkt.Length - Pos)));
+            return Encoding.UTF8.GetString(Byt, 0, Len);
         }
 
         public static string ArDatPkt(string[] Dat)
@@ -410,8 +414,8 @@ namespace Util
         public static string Base64ToBin(string Text64)
         {
             var TextBytes = System.Convert.FromBase64String(Text64);
-            // Bytes above 0x7F decode as '?' in ASCII, so binary data is not preserved.
-            return Encoding.ASCII.GetString(TextBytes);
+            // Latin-1 maps each byte to the char of the same code, so binary data is preserved.
+            return Encoding.GetEncoding(28591).GetString(TextBytes);
         }
 
                 // TLV Umsatz
