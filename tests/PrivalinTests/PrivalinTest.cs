@@ -112,6 +112,11 @@ public class PrivalinTest : IDisposable
     {
         Start("/nonexistent/pcscd.comm");
         Assert.Equal("hallo", Cmd("97hallo"));
+        // eine leere Zeile beendet das Programm nicht; ein Zeichen über der Grenze eines 4096-Byte-Blocks
+        S.Write(new byte[] { 13, 10 }, 0, 2);
+        Thread.Sleep(200);
+        string t = new string('a', 4093) + "ü" + new string('b', 10);
+        Assert.Equal(t, Cmd("97" + t));
         Assert.Equal(new[] { "eyJhbGciOiJFUzI1NiJ9." + B64Url("_R1-AT1_K1_1") + ".c2ln", "eyJhbGciOiJFUzI1NiJ9." + B64Url("_R1-AT1_K1_2") + ".ab-_cd" },
             Pkt(Cmd("03", "_R1-AT1_K1_1_c2ln", "_R1-AT1_K1_2_ab+/cd==")));
         Assert.Empty(Pkt(Cmd("04")));

@@ -85,6 +85,7 @@ namespace SxtCon {
 	
 		public void Transaction(string Dat) {
 			try{
+				Bel = new BelDat(); // jede Transaktion beginnt ohne Ergebnis der vorigen
 				Bel.ReadDat(Dat);
 
 				Connect();

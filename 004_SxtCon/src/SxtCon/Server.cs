@@ -62,6 +62,9 @@ namespace SxtCon {
 			clientStream.Flush();
 
 			byte[] msg = new byte[4096];
+			// der Decoder behält ein am Ende eines Blocks geteiltes Zeichen für den nächsten
+			System.Text.Decoder decoder = encoder.GetDecoder();
+			char[] chars = new char[encoder.GetMaxCharCount(msg.Length)];
 			while (true) {
 				int bytesRead = 0;
 
@@ -78,10 +81,10 @@ namespace SxtCon {
 					//the client has disconnected from the server
 					break;
 				}
-				sendStr += encoder.GetString(msg, 0, bytesRead);
+				sendStr += new string(chars, 0, decoder.GetChars(msg, 0, bytesRead, chars, 0));
 				if (sendStr.EndsWith("\r\n")) {
 					sendStr = sendStr.Substring(0, sendStr.Length - 2);
-					if (":01:02:03:".IndexOf(":"+sendStr.Substring(0,2)+":") >= 0){
+					if (":01:02:03:".IndexOf(":"+sendStr.PadRight(2).Substring(0,2)+":") >= 0){
 						mut.WaitOne();
 						Gesp = true;
 					}
@@ -94,11 +97,11 @@ namespace SxtCon {
 						if (sendStr.Substring(0,2) == "97"){
 							sendStr = sendStr.Substring(2);
 						}
-						if (sendStr.Substring(0,2) == "98") {
+						else if (sendStr.Substring(0,2) == "98") {
 							tcpClient.Close();
 							sendStr = "";
 						}
-						if (sendStr.Substring(0,2) == "99") {
+						else if (sendStr.Substring(0,2) == "99") {
 							tcpClient.Close();
 							System.Windows.Forms.Application.Exit();
 							sendStr = "";
@@ -122,7 +125,7 @@ namespace SxtCon {
 				}
 			}
 
-			if (tcpClient.Connected) tcpClient.Close();
+			tcpClient.Close();
 		}
 
 		~Server(){

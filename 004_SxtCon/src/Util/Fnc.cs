@@ -21,8 +21,7 @@ namespace Util {
 		}
 
 		public static string StrI(int Num) {
-			string strfmt = "";
-			return (Num.ToString(strfmt.PadLeft(15,'0'))).TrimStart(new char [] {'0'});
+			return Num.ToString();
 		}
 
 		public static int ValI(String Num) {
@@ -79,17 +78,23 @@ namespace Util {
 			if (Pkt.Length >= 5) {
 				if (Pkt.StartsWith("!")) {
 					int L = ValI(Pkt.Substring(1,8));
-					Dat = Pkt.Substring(9,L);
-					Pkt = Pkt.Substring(9+L);
+					Dat = Utf8Sub(Pkt,9,L);
+					Pkt = Pkt.Substring(9+Dat.Length);
 				}
 				else {
 					int L = ValI(Pkt.Substring(0,5));
-					Dat = Pkt.Substring(5,L);
-					Pkt = Pkt.Substring(5+L);
+					Dat = Utf8Sub(Pkt,5,L);
+					Pkt = Pkt.Substring(5+Dat.Length);
 				}
 			}
 			else Pkt = "";
 			return Dat;
+		}
+
+		// Die Länge L zählt UTF-8-Bytes (DatStr): der Text aus L Bytes ab Pos, höchstens L Zeichen
+		private static string Utf8Sub(string Pkt, int Pos, int L) {
+			byte[] b = System.Text.Encoding.UTF8.GetBytes(Pkt.Substring(Pos, Math.Min(L, Pkt.Length-Pos)));
+			return System.Text.Encoding.UTF8.GetString(b, 0, L);
 		}
 
 		public static string ArDatPkt(string[] Dat) {
@@ -254,7 +259,7 @@ namespace Util {
 		}
 
 		public static string Base64ToBin(string Text64) {
-			return (System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(Text64)));
+			return (System.Text.Encoding.GetEncoding(28591).GetString(Convert.FromBase64String(Text64)));
 		}
 
 		static private long DecodeUmsatz(byte[] umsatzBytes)
