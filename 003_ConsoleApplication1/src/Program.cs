@@ -204,27 +204,27 @@ namespace ConsoleApplication1
 
                     //Addresses
                     System.Net.Mail.MailAddress From = new System.Net.Mail.MailAddress(MData[MSenderEmail], MData[MSenderName]);
-                    System.Net.Mail.MailMessage MailMail = new System.Net.Mail.MailMessage();
-                    MailMail.From = From;
-                    AddMailEmpf(MailMail.To, MData[MRecipientsMail]);
-                    AddMailEmpf(MailMail.CC, MData[MCCMail]);
-                    AddMailEmpf(MailMail.Bcc, MData[MBccMail]);
+                    System.Net.Mail.MailMessage MailMsg = new System.Net.Mail.MailMessage();
+                    MailMsg.From = From;
+                    AddMailEmpf(MailMsg.To, MData[MRecipientsMail]);
+                    AddMailEmpf(MailMsg.CC, MData[MCCMail]);
+                    AddMailEmpf(MailMsg.Bcc, MData[MBccMail]);
 
                     //Mailcontent
-                    MailMail.Subject = MData[MSubject];
+                    MailMsg.Subject = MData[MSubject];
                     // The check ignores case but not leading whitespace, so a body starting with a
                     // blank is sent as plain text.
-                    MailMail.IsBodyHtml = ((MData[MBody].ToUpper().StartsWith("<HTML")) || (MData[MBody].ToUpper().StartsWith("<!DOCTYPE HTML")));
-                    MailMail.Body = MData[MBody];
+                    MailMsg.IsBodyHtml = ((MData[MBody].ToUpper().StartsWith("<HTML")) || (MData[MBody].ToUpper().StartsWith("<!DOCTYPE HTML")));
+                    MailMsg.Body = MData[MBody];
 
                     //Attachments
-                    AddMailAtta(MailMail.Attachments, MData[MAttachments]);
+                    AddMailAtta(MailMsg.Attachments, MData[MAttachments]);
 
                     // Only an exact "H" changes the priority. Any other value keeps the default of
                     // Normal.
                     if (MData[MPriority].Equals("H"))
                     {
-                        MailMail.Priority = System.Net.Mail.MailPriority.High;
+                        MailMsg.Priority = System.Net.Mail.MailPriority.High;
                     }
 
                     //SMTP
@@ -238,7 +238,7 @@ namespace ConsoleApplication1
                     }
 
                     //Send Mail
-                    SmtpServer.Send(MailMail);
+                    SmtpServer.Send(MailMsg);
 
                     //Delete File for Security Reasons
                     System.IO.File.Delete(fileName);

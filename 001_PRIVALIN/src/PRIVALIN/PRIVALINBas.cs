@@ -67,10 +67,10 @@ namespace PRIVALIN
         {
             this.SuspendLayout();
             // 
-            // SysTrayApp
+            // PrivalinBas
             // 
             this.ClientSize = new System.Drawing.Size(377, 200);
-            this.Name = "SysTrayApp";
+            this.Name = "PrivalinBas";
             this.ResumeLayout(false);
 
         }
@@ -300,7 +300,7 @@ namespace PRIVALIN
 
             for (int I = 0; I < Dat.Length; I++)
             {
-                Rec[0] = Dat[I].PoductNumber;
+                Rec[0] = Dat[I].ProductNumber;
                 Rec[1] = Dat[I].Description;
                 Rec[2] = Dat[I].Quantity.ToString();
                 Rec[3] = Dat[I].Amount.ToString();
@@ -315,8 +315,8 @@ namespace PRIVALIN
         {
             string[] Fld = new string[0];
             int Fd_Ver = 0;
-            int Fd_TnId = 1;
-            int Fd_CbId = 2;
+            int Fd_CbId = 1;
+            int Fd_TnId = 2;
             int Fd_Gsfa = 3;
             int Fd_SgDi = 4;
             int Fd_UzId = 5;
@@ -335,10 +335,8 @@ namespace PRIVALIN
             {
                 throw new Exception("Falsche Datenpaketversion");
             }
-            // CashBoxID is taken from the field index named TnId and TerminalID from the one named
-            // CbId; WriteDat uses the same crossed order, so both stay consistent.
-            CashBoxID = Fld[Fd_TnId];
-            TerminalID = Fld[Fd_CbId];
+            CashBoxID = Fld[Fd_CbId];
+            TerminalID = Fld[Fd_TnId];
             Gsfa = Convert.ToInt32(Fld[Fd_Gsfa]);
             SgDi = Convert.ToInt32(Fld[Fd_SgDi]);
             UzKy = Fld[Fd_UzId];
@@ -363,7 +361,7 @@ namespace PRIVALIN
             {
                 Fnc.ArPktDat(ref IPkt, DfPkt[I]);
                 Add();
-                Rec.PoductNumber = IPkt[0]; ;
+                Rec.ProductNumber = IPkt[0];
                 Rec.Description = IPkt[1];
                 Rec.Quantity = Convert.ToDecimal(IPkt[2]);
                 Rec.Amount = Convert.ToDecimal(IPkt[3]);
@@ -583,7 +581,7 @@ namespace PRIVALIN
      * ****************************************************/
     class BelRec
     {
-        public string PoductNumber;
+        public string ProductNumber;
         public string Description;
         public decimal Quantity;
         public decimal VATRate;
@@ -594,7 +592,7 @@ namespace PRIVALIN
 
         public BelRec()
         {
-            PoductNumber = "";
+            ProductNumber = "";
         }
     }
 }

@@ -325,8 +325,8 @@ namespace PRIVALIN
             if (smartCard.Hdl())
             {
                 var certBytes = smartCard.ReadCertificateByte();
-                var certParer = new Org.BouncyCastle.X509.X509CertificateParser();
-                cert = certParer.ReadCertificate(certBytes.ToArray());
+                var certParser = new Org.BouncyCastle.X509.X509CertificateParser();
+                cert = certParser.ReadCertificate(certBytes.ToArray());
             }
             else
             {
@@ -334,7 +334,7 @@ namespace PRIVALIN
 
                 var certBytesL = new List<byte>();
                 byte pos = 0x00;
-                bool fileEnd = true;
+                bool moreData = true;
 
                 do
                 {
@@ -346,17 +346,17 @@ namespace PRIVALIN
                     if (certBytes.Length > 0)
                     {
                         certBytesL.AddRange(certBytes);
-                        fileEnd = true;
+                        moreData = true;
                         pos++;
                     }
                     else
-                        fileEnd = false;
+                        moreData = false;
 
 
-                } while (fileEnd);
+                } while (moreData);
 
-                var certParer = new Org.BouncyCastle.X509.X509CertificateParser();
-                cert = certParer.ReadCertificate(certBytesL.ToArray());
+                var certParser = new Org.BouncyCastle.X509.X509CertificateParser();
+                cert = certParser.ReadCertificate(certBytesL.ToArray());
             }
             return cert;
         }

@@ -182,7 +182,7 @@ namespace PRIVALIN
                     // Add comes first, because the fields below are written into Basket[Pos].
                     Bel.Add();
                     Bel.Basket[Bel.Pos].Pid = (string)rss["basketItem"]["id"];
-                    Bel.Basket[Bel.Pos].PoductNumber = (string)itm["ean"];
+                    Bel.Basket[Bel.Pos].ProductNumber = (string)itm["ean"];
                     Bel.Basket[Bel.Pos].Description = (string)itm["description"];
                     Bel.Basket[Bel.Pos].Amount = (decimal)itm["amount"];
                     Bel.Basket[Bel.Pos].Quantity = 0;
@@ -195,7 +195,7 @@ namespace PRIVALIN
                     Bel.BasketId = (string)rss["basketId"];
                     Bel.Add();
                     Bel.Basket[Bel.Pos].Pid = (string)rss["basketItem"]["id"];
-                    Bel.Basket[Bel.Pos].PoductNumber = (string)itm["ean"];
+                    Bel.Basket[Bel.Pos].ProductNumber = (string)itm["ean"];
                     Bel.Basket[Bel.Pos].Description = Util.Fnc.UnitoUTF8((string)itm["description"]);
                     Bel.Basket[Bel.Pos].Amount = (decimal)itm["price"]["amount"];
                     Bel.Basket[Bel.Pos].Quantity = 0;
@@ -236,7 +236,7 @@ namespace PRIVALIN
                 Bel.Add();
                 // Voucher lines are marked by the ":VOUCHER:" prefix, followed by the StringToB64
                 // form of the HTML.
-                Bel.Basket[Bel.Pos].PoductNumber = ":VOUCHER:" + Util.Fnc.StringToB64(veh.VoucherHtml);
+                Bel.Basket[Bel.Pos].ProductNumber = ":VOUCHER:" + Util.Fnc.StringToB64(veh.VoucherHtml);
 
                 // printerName is optional. Without it, Description keeps whatever Add left there.
                 if ((string)rss["printerName"] != null) Bel.Basket[Bel.Pos].Description = (string)rss["printerName"];

@@ -62,7 +62,7 @@ namespace PRIVALIN
 
             for (int n = 0; n < Dat.Length; n++)
             {
-                P[0] = Dat[n].PoductNumber;
+                P[0] = Dat[n].ProductNumber;
                 P[1] = Dat[n].Description;
                 P[2] = Dat[n].Quantity.ToString();
                 P[3] = Dat[n].Amount.ToString();
@@ -119,7 +119,7 @@ namespace PRIVALIN
         }
 
         /// <summary>
-        /// Replaces the basket with one record per voucher, storing only the link in PoductNumber.
+        /// Replaces the basket with one record per voucher, storing only the link in ProductNumber.
         /// A missing basketItems or vouchers key makes the loop throw.
         /// </summary>
         public void ReadVoucherLink(String json)
@@ -130,7 +130,7 @@ namespace PRIVALIN
                 foreach (JToken v in rv["vouchers"])
                 {
                     Add();
-                    Basket[Pos].PoductNumber = (String)v["link"];
+                    Basket[Pos].ProductNumber = (String)v["link"];
                 }
         }
     }

@@ -4,11 +4,11 @@ namespace PRIVALIN
 {
     /// <summary>
     /// Every field starts non-null or zero so BelPkt can pack a record without null checks.
-    /// PoductNumber also carries voucher links.
+    /// ProductNumber also carries voucher links.
     /// </summary>
     public class TpiRec
     {
-        public String PoductNumber;
+        public String ProductNumber;
         public String Description;
         public Decimal Quantity;
         public Decimal VATRate;
@@ -17,7 +17,7 @@ namespace PRIVALIN
 
         public TpiRec()
         {
-            PoductNumber = "";
+            ProductNumber = "";
             Description = "";
             Quantity = 0;
             VATRate = 0;

@@ -59,28 +59,28 @@ namespace SxtCon {
 		}
 
 		public string WriteDat() {
-			int DsEc = 0;
-			int DsHb = 1;
-			int DsTm = 2;
-			int DsTp = 3;
-			int DsTl = 4;
-			int DsWh = 5;
-			int DsKn = 6;
-			int DsKa = 7;
-			int DsKp = 8;
+			int DsVer = 0;
+			int DsEc = 1;
+			int DsEt = 2;
+			int DsHb = 3;
+			int DsKb = 4;
+			int DsKn = 5;
+			int DsKa = 6;
+			int DsKp = 7;
+			int DsKt = 8;
 
 			string[] Dat = new string[9];
 			
-			Dat[DsEc] = "1";
-			Dat[DsHb] = Fnc.StrI(ErCd);
-			Dat[DsTm] = Fnc.StrHex(ErTx);
-			Dat[DsTp] = Fnc.StrHex(HdBl);
-			Dat[DsTl] = Fnc.StrHex(KdBl);
+			Dat[DsVer] = "1";
+			Dat[DsEc] = Fnc.StrI(ErCd);
+			Dat[DsEt] = Fnc.StrHex(ErTx);
+			Dat[DsHb] = Fnc.StrHex(HdBl);
+			Dat[DsKb] = Fnc.StrHex(KdBl);
 
-			Dat[DsWh] = Fnc.StrHex(TrKn);
-			Dat[DsKn] = Fnc.StrHex(TrKa);
-			Dat[DsKa] = Fnc.StrI(TrKp);
-			Dat[DsKp] = Fnc.StrHex(TrKt);
+			Dat[DsKn] = Fnc.StrHex(TrKn);
+			Dat[DsKa] = Fnc.StrHex(TrKa);
+			Dat[DsKp] = Fnc.StrI(TrKp);
+			Dat[DsKt] = Fnc.StrHex(TrKt);
 
 			return Fnc.ArDatPkt(Dat);
 		}

@@ -59,8 +59,8 @@ namespace Cashregister.Smartcard
             }
 
             // First PERFORM SECURITY OPERATION (INS 0x2A): passes the SHA-256 hash to the card.
-            var publicKeyReference = SendCase3APDU(isoReader, 0x00, 0x2A, 0x90, 0x81, SHA256HASH);
-            CmRsp = publicKeyReference.StatusWord.ToString("X");
+            var psoHash = SendCase3APDU(isoReader, 0x00, 0x2A, 0x90, 0x81, SHA256HASH);
+            CmRsp = psoHash.StatusWord.ToString("X");
             // The LsErr == "" guard keeps an earlier PIN error from being overwritten.
             if (LsErr == "" && !CmRsp.StartsWith("90"))
             {
