@@ -12,11 +12,9 @@ namespace ConsoleApplication1
         //********************* Zahl ->  fester 5-stelliger String => für Datenpackete
         static string StrI(int Num, int Len)
         {
-            string HStr = "";
-
             // The format string is Len zeros, so StrI(42, 5) gives "00042". Values with more
             // digits than Len are not cut.
-            return Num.ToString(HStr.PadLeft(Len, '0'));
+            return Num.ToString(new string('0', Len));
         }
         //********************* 5stelliger String -> Zahl => für Datenpackete
         static int ValI(string Num)
@@ -29,7 +27,7 @@ namespace ConsoleApplication1
                 // port field therefore yields port 0.
                 HInt = Convert.ToInt32(Num);
             }
-            catch { };
+            catch { }
             return HInt;
         }
         //********************* Einen String für Datenpacket codieren

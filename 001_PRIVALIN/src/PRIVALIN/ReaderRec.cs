@@ -116,8 +116,7 @@ namespace PRIVALIN
 
                 if (!smartCard.Hdl())
                 {
-                    byte[] r;
-                    r = TransmitApdu(APDU_GETDATA_CARDOSVERSION, null);
+                    byte[] r = TransmitApdu(APDU_GETDATA_CARDOSVERSION, null);
                     // A card that answers with a status word alone keeps CardOs 0.
                     if ((r.Length >= 2) && (r[0]==0xC9) && (r[1]==0x03))
                         CardOs = 53;
@@ -160,15 +159,13 @@ namespace PRIVALIN
 
         public void Zsn()
         {
-            Org.BouncyCastle.X509.X509Certificate c;
-            c = ReadCertificateFromCard(APDU_SELECT_USER_CERTEF);
+            var c = ReadCertificateFromCard(APDU_SELECT_USER_CERTEF);
             ZfSn = c.SerialNumber.ToByteArray().ToHexString();
         }
 
         public void Plk()
         {
-            Org.BouncyCastle.X509.X509Certificate c;
-            c = ReadCertificateFromCard(APDU_SELECT_USER_CERTEF);
+            var c = ReadCertificateFromCard(APDU_SELECT_USER_CERTEF);
             var key = c.GetPublicKey();
             var publicKeyBytes = Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(key).GetDerEncoded();
             PlKy = Convert.ToBase64String(publicKeyBytes);
@@ -310,9 +307,7 @@ namespace PRIVALIN
             Asn1EncodableVector seq = new Asn1EncodableVector();
             seq.Add(new DerInteger(x));
             seq.Add(new DerInteger(y));
-            var derEncodedSignatureBytes = new DerSequence(seq).GetDerEncoded();
-
-            return derEncodedSignatureBytes;
+            return new DerSequence(seq).GetDerEncoded();
         }
 
         /// <summary>
@@ -338,10 +333,8 @@ namespace PRIVALIN
 
                 do
                 {
-                    // readBuffer refers to the same static array as APDU_READBINARY, so writing P1
-                    // here changes the command that is actually sent.
-                    var readBuffer = APDU_READBINARY;
-                    readBuffer[2] = pos;
+                    // P1 of the static APDU_READBINARY is set to the block counter before each send.
+                    APDU_READBINARY[2] = pos;
                     var certBytes = TransmitApdu(APDU_READBINARY, null);
                     if (certBytes.Length > 0)
                     {

@@ -76,9 +76,7 @@ namespace PRIVALIN
                     ActivateScan = 2;
                     ScanStart = DateTime.Now;
 
-                    System.Threading.Thread pockingThread;
-                    pockingThread = new System.Threading.Thread(new System.Threading.ThreadStart(Sci));
-                    pockingThread.Start();
+                    new System.Threading.Thread(new System.Threading.ThreadStart(Sci)).Start();
 
                 }
 
@@ -229,9 +227,7 @@ namespace PRIVALIN
             {
                 // This branch only runs for event "voucherHtml", and for that name the converter
                 // returns a VoucherHtmlEvent, so the cast holds.
-                var posEvent = JsonConvert.DeserializeObject<PosEvent>(json, new PosEventJsonConverter());
-
-                VoucherHtmlEvent veh = (VoucherHtmlEvent)posEvent;
+                VoucherHtmlEvent veh = (VoucherHtmlEvent)JsonConvert.DeserializeObject<PosEvent>(json, new PosEventJsonConverter());
 
                 Bel.Add();
                 // Voucher lines are marked by the ":VOUCHER:" prefix, followed by the StringToB64

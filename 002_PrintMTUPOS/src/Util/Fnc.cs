@@ -22,10 +22,9 @@ namespace Util
         // String
         public static string StrI(int Num, int Len)
         {
-            String FmtStr = "";
             // An all-zero custom format pads to Len digits but never truncates. For example,
             // StrI(42, 5) gives "00042" and StrI(123456, 5) gives "123456".
-            return Num.ToString(FmtStr.PadLeft(Len, '0'));
+            return Num.ToString(new string('0', Len));
         }
 
         public static string StrI(int Num)
@@ -295,9 +294,7 @@ namespace Util
         {
             StringBuilder hex = new StringBuilder();
 
-            string ss = (ba);
-
-            foreach (char c in ss)
+            foreach (char c in ba)
             {
                 // No zero padding is applied, so characters below 0x10 give a single digit and the
                 // output cannot be split back into pairs.
@@ -387,8 +384,7 @@ namespace Util
         public static string StringToB64Url(string plainText)
         {
             var plainTextBytes = Encoding.UTF8.GetBytes(plainText);
-            var StslnTextBytes = System.Convert.ToBase64String(plainTextBytes);
-            return Fnc.B64UrlEncode(StslnTextBytes);
+            return Fnc.B64UrlEncode(System.Convert.ToBase64String(plainTextBytes));
         }
 
         /// <summary>

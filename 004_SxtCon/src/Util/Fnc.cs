@@ -16,8 +16,7 @@ namespace Util {
 		}
 
 		public static string StrI(int Num, int Len) {
-			string strfmt = "";
-			return (Num.ToString(strfmt.PadLeft(Len,'0')));
+			return (Num.ToString(new string('0',Len)));
 		}
 
 		public static string StrI(int Num) {

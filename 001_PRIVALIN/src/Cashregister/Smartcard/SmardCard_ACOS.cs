@@ -35,7 +35,7 @@ namespace Cashregister.Smartcard
         public override void PrepareSignature()
         {
             SendSelectFID(DF_SIG);
-            Response response = SendCase3APDU(isoReader, 0x00, 0x22, 0x41, 0xB6, TLV);
+            SendCase3APDU(isoReader, 0x00, 0x22, 0x41, 0xB6, TLV);
         }
 
         /// <summary>
@@ -75,9 +75,7 @@ namespace Cashregister.Smartcard
             {
                 LsErr = "Signatur Fehler " + CmRsp;
             }
-            Byte[] Signatur = response.GetData();
-
-            return Signatur;
+            return response.GetData();
 
         }
 
@@ -90,20 +88,16 @@ namespace Cashregister.Smartcard
         {
 
             Byte[] PIN = CashRegisterUtil.GetFormat1PIN(pin);
-            Response response1 = SendCase3APDU(isoReader, 0x00, 0x20, 0x00, 0x81, PIN);
-            Response response = SendCase3APDU(isoReader, 0x00, 0x2A, 0x90, 0x81, SHA256HASH);
-            Response response2 = SendCase2APDU(isoReader, 0x00, 0x2A, 0x9E, 0x9A, 0x00);
-            Byte[] Signatur = response2.GetData();
-            return Signatur;
+            SendCase3APDU(isoReader, 0x00, 0x20, 0x00, 0x81, PIN);
+            SendCase3APDU(isoReader, 0x00, 0x2A, 0x90, 0x81, SHA256HASH);
+            return SendCase2APDU(isoReader, 0x00, 0x2A, 0x9E, 0x9A, 0x00).GetData();
 
         }
 
 
         public override String ReadCertificateSerialDecimal()
         {
-            BigInteger si = GetCertificateSerial(DF_SIG, EF_C_CH_DS);
-            String ret = si.ToString();
-            return ret;
+            return GetCertificateSerial(DF_SIG, EF_C_CH_DS).ToString();
 
         }
 
@@ -117,9 +111,7 @@ namespace Cashregister.Smartcard
         /// </summary>
         public override String ReadCertificateSerialHex()
         {
-            BigInteger si = GetCertificateSerial(DF_SIG, EF_C_CH_DS);
-            String ret = si.ToString("X");
-            return ret;
+            return GetCertificateSerial(DF_SIG, EF_C_CH_DS).ToString("X");
         }
 
 
@@ -142,9 +134,7 @@ namespace Cashregister.Smartcard
         {
             SendSelectFID(DF_DEC);
             Response response = SendCase2APDU(isoReader, 0x00, 0xB0, 0x86, 0x00, 0x00);
-            Byte[] encoded = response.GetData();
-            String ret = CashRegisterUtil.ByteArrayToHexString(encoded);
-            return ret;
+            return CashRegisterUtil.ByteArrayToHexString(response.GetData());
         }
 
 
