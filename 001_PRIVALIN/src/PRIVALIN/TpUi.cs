@@ -60,7 +60,7 @@ namespace PRIVALIN
             // Enter while collecting ends the scan. ScanStart is moved a day back so the 1.5 s
             // wait in Sci exits at once, and returning true keeps the Enter from reaching the
             // page.
-            if (m.Msg == WM_KEYDOWN && m.WParam.ToInt32() == 13 && ActivateScan == 2)
+            if (m.Msg == WM_KEYDOWN && m.WParam.ToInt32() == (int)Keys.Enter && ActivateScan == 2)
             {
                 ScanStart = DateTime.Now.AddDays(-1); // Force start
                 return true;

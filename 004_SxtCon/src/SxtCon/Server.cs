@@ -57,7 +57,7 @@ namespace SxtCon {
 			string sendStr = "";
 			bool Gesp = false;
 
-			byte[] message = encoder.GetBytes("SXT002\r\n");
+			byte[] message = encoder.GetBytes(Constants.EfcVer + "\r\n");
 			clientStream.Write(message, 0, message.Length);
 			clientStream.Flush();
 
@@ -70,7 +70,7 @@ namespace SxtCon {
 
 				try {
 					//blocks until a client sends a message
-					bytesRead = clientStream.Read(msg, 0, 4096);
+					bytesRead = clientStream.Read(msg, 0, msg.Length);
 				} catch {
 					//a socket error has occured
 

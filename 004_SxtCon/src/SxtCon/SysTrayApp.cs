@@ -20,7 +20,7 @@ namespace SxtCon {
             trayMenu.MenuItems.Add("Beenden", OnExit);
 
             trayIcon = new NotifyIcon();
-            trayIcon.Text = "EVVIRIX SixTim Connector SXT002";
+            trayIcon.Text = "EVVIRIX SixTim Connector " + Constants.EfcVer;
             trayIcon.Icon = Properties.Resources.Icon;
             trayIcon.ContextMenu = trayMenu;
             trayIcon.Visible = true;
